@@ -404,7 +404,10 @@ namespace RMSLib
         /// <returns></returns>
         public bool Contains(string id)
         {
-            return true;
+            lock (m_filesLock)
+            {
+                return m_files.Exists(f => f.ID == id);
+            }
         }
 
 
