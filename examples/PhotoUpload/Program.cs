@@ -55,8 +55,9 @@ namespace PhotoUpload
                 }
             }
 
-            Console.WriteLine(queue.HasFiles ? "Some photos are still queued: the upload failed." : "All photos of job {0} uploaded.", args[3]);
-            return queue.HasFiles ? 1 : 0;
+            bool stillQueued = queue.HasFiles;
+            Console.WriteLine(stillQueued ? "Some photos are still queued: the upload failed." : "All photos of job {0} uploaded.", args[3]);
+            return stillQueued ? 1 : 0;
         }
     }
 }
