@@ -203,6 +203,8 @@ namespace RMSLib
                         catch (Exception ex)
                         {
                             Log.Add("Error while reading file: " + ex.Message, LogSource);
+                            httpWebRequest.Abort();
+                            throw;
                         }
                         finally
                         {

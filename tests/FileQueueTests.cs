@@ -56,6 +56,25 @@ namespace RMSLib.Tests
         }
 
         [Fact]
+        public void FileStaysQueuedWhenItCannotBeRead()
+        {
+            var queue = new FileQueue();
+            string file = WriteFile("i.bin", new byte[] { 1 });
+            queue.AddFile(file, "application/octet-stream", "i", null, new Hashtable());
+
+            using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                Assert.False(queue.Upload(Url, 10));
+                Assert.False(queue.Upload(Url, 10));
+            }
+
+            Assert.True(queue.Contains("i"));
+            Assert.Empty(Posts());
+            Assert.True(queue.Upload(Url, 10));
+            Assert.Single(Posts());
+        }
+
+        [Fact]
         public void AbortUploadStopsAfterTheCurrentFile()
         {
             var queue = new FileQueue();
