@@ -165,15 +165,14 @@ namespace RMSLib
                         // Log:
                         Logger.Info(LogSource, String.Format("Attaching file content ({0} Bytes)...", fileInfo.Length));
 
-                        File attachment = (File)this;
                         // Add just the first part of this param, since we will write the file data directly to the Stream
                         sb.Append("-----------------------------AaB03x\r\n");
                         sb.Append("Content-Disposition: form-data; name=\"filename");
                         sb.Append("\"; filename=\"");
-                        sb.Append(attachment.Filename.Substring(1 + attachment.Filename.LastIndexOf("\\")).Trim());
+                        sb.Append(Filename.Substring(1 + Filename.LastIndexOf("\\")).Trim());
                         sb.Append("\"\r\n");
                         sb.Append("Content-Type: ");
-                        sb.Append(attachment.FileType);
+                        sb.Append(FileType);
                         sb.Append("\r\n");
                         // Append enter
                         sb.Append("\r\n");
@@ -188,10 +187,10 @@ namespace RMSLib
                         FileStream fs = null;
                         try
                         {
-                            Log.Add(string.Format("Uploading file \"{0}\"...", attachment.Filename), LogSource);
+                            Log.Add(string.Format("Uploading file \"{0}\"...", Filename), LogSource);
 
                             //read file and write it in small chunks for uploading.
-                            fs = System.IO.File.OpenRead(attachment.Filename);
+                            fs = System.IO.File.OpenRead(Filename);
                             data = new byte[204800];
                             int count = 0;
                             while ((count = fs.Read(data, 0, 200)) != 0)
