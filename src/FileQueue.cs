@@ -4,7 +4,6 @@ using System.Text;
 using System.Threading;
 using System.Net;
 using System.IO;
-using System.Web;
 using System.Collections;
 using System.Security.Cryptography;
 using GenLib.Configuration;
